@@ -45,10 +45,17 @@ namespace zalviNix.Controls
         public bool OutputLevelHigh { get; set; }
         public bool LowGainEnabled { get; set; }
         public bool TemperatureThresholdHigh { get; set; }
+        /// <summary>
+        /// DrvEnabled and AmpEnabled are not read by the control.
+        /// </summary>
+        public bool DrvEnabled { get; set; }
+        public bool AmpEnabled { get; set; }
     }
     
     /// <summary>
     /// 전력 증폭기 오프셋 설정 클래스
+    /// Defaults match the control's own offset field defaults: 0.0 for RF input, 0.3 for RF output
+    /// and 1.0 for DPD output.
     /// </summary>
     public class PowerAmpOffsetSettings
     {
@@ -65,22 +72,22 @@ namespace zalviNix.Controls
         /// <summary>
         /// RF Output Offset Ch1
         /// </summary>
-        public double RfOutputOffsetCh1 { get; set; }
+        public double RfOutputOffsetCh1 { get; set; } = 0.3;
         
         /// <summary>
         /// RF Output Offset Ch10
         /// </summary>
-        public double RfOutputOffsetCh10 { get; set; }
+        public double RfOutputOffsetCh10 { get; set; } = 0.3;
         
         /// <summary>
         /// DPD Output Offset Ch1
         /// </summary>
-        public double DpdOutputOffsetCh1 { get; set; }
+        public double DpdOutputOffsetCh1 { get; set; } = 1.0;
         
         /// <summary>
         /// DPD Output Offset Ch10
         /// </summary>
-        public double DpdOutputOffsetCh10 { get; set; }
+        public double DpdOutputOffsetCh10 { get; set; } = 1.0;
     }
     
     /// <summary>

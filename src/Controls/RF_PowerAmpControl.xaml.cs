@@ -1624,48 +1624,4 @@ namespace zalviNix.Controls
 
         public delegate void PowerAmpControlEventHandler(object sender, PowerAmpControlEventArgs e);
     }
-
-    /// <summary>
-    /// Carries the settings copied by UpdateAdditionalSettings. DrvEnabled and AmpEnabled are not
-    /// read by the control.
-    /// </summary>
-    public class PowerAmpAdditionalSettings
-    {
-        public bool MainTrVoltageHigh { get; set; } = false;
-        public bool MainTrCurrentHigh { get; set; } = false;
-        public bool DriveTrCurrentHigh { get; set; } = false;
-        public bool OutputLevelHigh { get; set; } = false;
-        public bool LowGainEnabled { get; set; } = false;
-        public bool TemperatureThresholdHigh { get; set; } = false;
-        public bool DrvEnabled { get; set; } = false;
-        public bool AmpEnabled { get; set; } = false;
-
-    }
-
-    /// <summary>
-    /// Defaults match the control's own offset field defaults: 0.0 for RF input, 0.3 for RF output
-    /// and 1.0 for DPD output.
-    /// </summary>
-    public class PowerAmpOffsetSettings
-    {
-        public double RfInputOffsetCh1 { get; set; } = 0.0;
-        public double RfInputOffsetCh10 { get; set; } = 0.0;
-        public double RfOutputOffsetCh1 { get; set; } = 0.3;
-        public double RfOutputOffsetCh10 { get; set; } = 0.3;
-        public double DpdOutputOffsetCh1 { get; set; } = 1.0;
-        public double DpdOutputOffsetCh10 { get; set; } = 1.0;
-    }
-
-    /// <summary>
-    /// 알람 임계값 설정 데이터 모델
-    /// </summary>
-    public class AlarmThresholdSettings
-    {
-        /// <summary>
-        /// The alarm type key, one of the ten names used by the change tracking.
-        /// </summary>
-        public string AlarmType { get; set; } = "";
-        public double? MinValue { get; set; }
-        public double? MaxValue { get; set; }
-    }
 }

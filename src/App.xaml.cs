@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace zalviNix
+{
+    public partial class App : Application
+    {
+    }
+}
