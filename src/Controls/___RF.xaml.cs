@@ -89,6 +89,7 @@ namespace zalviNix.Controls
         /// </summary>
         private void ShowApplyButton()
         {
+            ApplyAllButton.Visibility = Visibility.Visible;
         }
         
         /// <summary>
