@@ -38,7 +38,8 @@ namespace zalviNix
         // 버퍼 크기
         private const int RX_BUFFER_SIZE = 1024;
         private const int TX_BUFFER_SIZE = 1024;
-        private const int WRITE_BLOCK_SIZE = 256;
+        // The request's length field is one byte, so a block and its 4-byte address must fit in 255.
+        private const int WRITE_BLOCK_SIZE = 128;
 
         // 통신 객체
         private SerialPort _serialPort;
@@ -260,8 +261,8 @@ namespace zalviNix
                 // 데이터를 블록 크기로 나누어 처리
                 while (bytesWritten < totalBytes)
                 {
-                    // Data is sent in blocks of at most 256 bytes. For example, 600 bytes go as
-                    // 256, 256 and 88, and progress is reported as 42, 85 and 100.
+                    // Data is sent in blocks of at most 128 bytes. For example, 600 bytes go as
+                    // 128, 128, 128, 128 and 88, and progress is reported as 21, 42, 64, 85 and 100.
                     int blockSize = Math.Min(WRITE_BLOCK_SIZE, totalBytes - bytesWritten);
 
                     // 주소 + 데이터 준비

@@ -1,0 +1,29 @@
+using Xunit;
+
+namespace zalviNix.Tests
+{
+    public class PacketParserTests
+    {
+        [Fact]
+        public void Fixed_length_frame_after_noise_comes_out_whole()
+        {
+            PacketParser parser = new PacketParser(new byte[] { 0xAA, 0x55 }, fixedPacketLength: 6);
+
+            var packets = parser.AddData(new byte[] { 0x01, 0x55, 0xAA, 0x55, 0x10, 0x20, 0x30, 0x40 });
+
+            Assert.Equal(new byte[] { 0xAA, 0x55, 0x10, 0x20, 0x30, 0x40 }, Assert.Single(packets));
+        }
+
+        [Fact]
+        public void Length_field_frame_split_over_two_calls_comes_out_whole()
+        {
+            // 패킷 길이 = 인덱스 2의 길이 값(3) + 3 (헤더 2 + 길이 1)
+            PacketParser parser = new PacketParser(new byte[] { 0xAA, 0x55 }, lengthFieldIndex: 2, lengthOffset: 3);
+
+            Assert.Empty(parser.AddData(new byte[] { 0xAA, 0x55, 0x03, 0x11 }));
+            var packets = parser.AddData(new byte[] { 0x22, 0x33 });
+
+            Assert.Equal(new byte[] { 0xAA, 0x55, 0x03, 0x11, 0x22, 0x33 }, Assert.Single(packets));
+        }
+    }
+}
