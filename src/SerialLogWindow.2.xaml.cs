@@ -26,7 +26,7 @@ namespace zalviNix
                     ShowJsonFormatted = _showJsonFormatted,
                     DataFormat = _dataFormat,
                     FontSize = LogTextBox?.FontSize ?? 12.0,
-                    Autoscroll = _autoscroll
+                    AutoScroll = _autoscroll
                 };
                 
                 var settingsFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SerialLogSettings.json");
