@@ -153,15 +153,19 @@ namespace zalviNix
 
         private void FlushReceived()
         {
-            byte[] data;
-            lock (_receiveBuffer)
+            // 구독자에게는 한 번에 하나씩, 받은 순서대로 넘긴다
+            lock (_flushTimer)
             {
-                if (_receiveBuffer.Count == 0)
-                    return;
-                data = _receiveBuffer.ToArray();
-                _receiveBuffer.Clear();
+                byte[] data;
+                lock (_receiveBuffer)
+                {
+                    if (_receiveBuffer.Count == 0)
+                        return;
+                    data = _receiveBuffer.ToArray();
+                    _receiveBuffer.Clear();
+                }
+                DataReceived?.Invoke(this, new DataReceivedEventArgs(data));
             }
-            DataReceived?.Invoke(this, new DataReceivedEventArgs(data));
         }
 
         private void SerialPort_ErrorReceived(object sender, SerialErrorReceivedEventArgs e)
