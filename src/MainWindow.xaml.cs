@@ -152,13 +152,30 @@ namespace zalviNix
         /// <summary>
         /// 수신 데이터에서 완성된 JSON 객체를 하나씩 꺼내 최상위 키에 따라 패널로 넘긴다.
         /// 나뉘어 온 응답은 다음 수신까지 모아 두고, 객체 밖의 바이트는 버린다.
+        /// 이전 수신부터 이어졌는데 이번에도 끝나지 않은 객체는 첫 '{'를 버리고 다시 찾는다
+        /// (바이너리 데이터 속 '{' 하나가 뒤따르는 응답을 모두 막지 않도록).
         /// </summary>
         private void JaySerial_DataReceived(object sender, DataReceivedEventArgs e)
         {
+            int carried = _pendingJson.Length;
             char[] chars = new char[_utf8Decoder.GetCharCount(e.Data, 0, e.Data.Length)];
             _utf8Decoder.GetChars(e.Data, 0, e.Data.Length, chars, 0);
             _pendingJson.Append(chars);
 
+            int start;
+            while ((start = ExtractJsonObjects()) >= 0 && start < carried)
+            {
+                carried -= start + 1;
+                _pendingJson.Remove(0, 1);
+            }
+        }
+
+        /// <summary>
+        /// 완성된 객체를 RouteJson으로 넘기고 처리한 부분을 지운다.
+        /// 끝나지 않은 객체가 남으면 지우기 전의 시작 위치를, 없으면 -1을 돌려준다.
+        /// </summary>
+        private int ExtractJsonObjects()
+        {
             int depth = 0, start = -1, consumed = 0;
             bool inString = false, escaped = false;
             for (int i = 0; i < _pendingJson.Length; i++)
@@ -189,6 +206,7 @@ namespace zalviNix
                 }
             }
             _pendingJson.Remove(0, consumed);
+            return depth > 0 ? start : -1;
         }
 
         private void RouteJson(string json)
@@ -232,28 +250,31 @@ namespace zalviNix
         private void VersionUploadButton_Click(object sender, RoutedEventArgs e)
         {
             var control = new VersionUploadControl();
-            ShowControlDialog("버전 업로드", control, handler => control.CancelRequested += handler);
+            Window dialog = CreateControlDialog("버전 업로드", control);
+            control.CancelRequested += (s, args) => dialog.Close();
+            dialog.ShowDialog();
         }
 
         private void PasswordUploadButton_Click(object sender, RoutedEventArgs e)
         {
             var control = new PasswordUploadControl();
-            ShowControlDialog("비밀번호 업로드", control, handler => control.CancelRequested += handler);
+            Window dialog = CreateControlDialog("비밀번호 업로드", control);
+            control.CancelRequested += (s, args) => dialog.Close();
+            dialog.ShowDialog();
         }
 
-        private void ShowControlDialog(string title, UserControl control, Action<EventHandler> subscribeCancel)
+        private Window CreateControlDialog(string title, UserControl control)
         {
-            var dialog = new Window
+            return new Window
             {
                 Title = title,
                 Content = control,
                 Owner = this,
-                SizeToContent = SizeToContent.WidthAndHeight,
+                Width = 360,
+                SizeToContent = SizeToContent.Height,
                 ResizeMode = ResizeMode.NoResize,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner
             };
-            subscribeCancel((s, args) => dialog.Close());
-            dialog.ShowDialog();
         }
 
         #endregion
