@@ -70,7 +70,6 @@ namespace zalviNix
 
             _jaySerial = jaySerial;
             _jaySerial.DataReceived += JaySerial_DataReceived;
-            _jaySerial.DataSent += JaySerial_DataSent;
             _jaySerial.ErrorOccurred += JaySerial_ErrorOccurred;
             _jaySerial.ConnectionChanged += JaySerial_ConnectionChanged;
 
@@ -92,15 +91,36 @@ namespace zalviNix
             _uiUpdateTimer.Tick += UiUpdateTimer_Tick;
             _uiUpdateTimer.Start();
 
+            this.Loaded += SerialLogWindow_Loaded;
             this.Closed += SerialLogWindow_Closed;
+        }
+
+        // 소유 창은 생성자 뒤에 지정되므로 Loaded에서 구독한다
+        private void SerialLogWindow_Loaded(object sender, RoutedEventArgs e)
+        {
+            if (Owner == null)
+                return;
+
+            Owner.LocationChanged += Owner_PositionChanged;
+            Owner.SizeChanged += Owner_PositionChanged;
+        }
+
+        private void Owner_PositionChanged(object sender, EventArgs e)
+        {
+            if (_isDocked)
+                UpdateDockedPosition();
         }
 
         private void SerialLogWindow_Closed(object sender, EventArgs e)
         {
             _jaySerial.DataReceived -= JaySerial_DataReceived;
-            _jaySerial.DataSent -= JaySerial_DataSent;
             _jaySerial.ErrorOccurred -= JaySerial_ErrorOccurred;
             _jaySerial.ConnectionChanged -= JaySerial_ConnectionChanged;
+            if (Owner != null)
+            {
+                Owner.LocationChanged -= Owner_PositionChanged;
+                Owner.SizeChanged -= Owner_PositionChanged;
+            }
 
             _uiUpdateTimer.Stop();
             _isClosing = true;
@@ -114,13 +134,6 @@ namespace zalviNix
             Interlocked.Increment(ref _receivedCount);
             _receivedDataQueue.Enqueue(new LogEntry { Type = LogType.Received, Timestamp = DateTime.Now, Data = e.Data });
             _newDataEvent.Set();
-        }
-
-        private void JaySerial_DataSent(object sender, DataSentEventArgs e)
-        {
-            // 송신 줄바꿈은 빈 줄로 보이지 않게 뺀다
-            string text = _showHexData ? ByteConverter.ToHexString(e.Data) : GetDataEncoding().GetString(e.Data).TrimEnd('\r', '\n');
-            LogMessage(text, LogType.Sent);
         }
 
         private void JaySerial_ErrorOccurred(object sender, ErrorEventArgs e)

@@ -213,7 +213,9 @@ namespace zalviNix
                     ShowTimestamp = _showTimestamp,
                     ShowDirection = _showDirection,
                     FontSize = LogTextBox?.FontSize ?? 12,
-                    AutoScroll = _autoscroll
+                    AutoScroll = _autoscroll,
+                    ShowJsonFormatted = _showJsonFormatted,
+                    DataFormat = _dataFormat
                 };
 
                 // Settings go next to the executable; a write failure there is reported in the
