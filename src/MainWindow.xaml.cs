@@ -116,6 +116,22 @@ namespace zalviNix
 
         #endregion
 
+        #region 패널 전환
+
+        // TabControl은 숨은 탭의 내용을 시각 트리에서 빼서 돌아올 때마다 Loaded가 다시 일어나므로,
+        // 패널은 한 번만 만들어 두고 선택된 탭의 패널만 보인다
+        private void PanelTabs_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (TxRxControl == null)
+                return; // 패널이 아직 만들어지지 않았다 (초기 선택)
+
+            UIElement[] panels = { CanControl, PowerAmpControl, LowNoiseAmpControl, TxRxControl };
+            for (int i = 0; i < panels.Length; i++)
+                panels[i].Visibility = i == PanelTabs.SelectedIndex ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        #endregion
+
         #region 장치 연결 (패널 ↔ 장치)
 
         private void SendJsonCommand(string json)

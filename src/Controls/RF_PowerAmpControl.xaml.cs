@@ -937,8 +937,8 @@ namespace zalviNix.Controls
         };
 
         /// <summary>
-        /// Only known keys are copied; unknown keys in the input are dropped, and no visual is
-        /// refreshed here.
+        /// Only known keys are copied; unknown keys in the input are dropped. Each state is then
+        /// shown on its ell&lt;Type&gt;Alarm light and txt&lt;Type&gt;Status text.
         /// </summary>
         public void UpdateAlarmStates(Dictionary<string, bool> states)
         {
@@ -947,6 +947,18 @@ namespace zalviNix.Controls
                 if (_alarmStates.ContainsKey(kvp.Key))
                 {
                     _alarmStates[kvp.Key] = kvp.Value;
+                }
+            }
+
+            foreach (var kvp in _alarmStates)
+            {
+                if (FindName($"ell{kvp.Key}Alarm") is Ellipse alarmIndicator)
+                {
+                    alarmIndicator.Fill = new SolidColorBrush(kvp.Value ? Color.FromRgb(244, 67, 54) : Color.FromRgb(76, 175, 80)); // Red : Green
+                }
+                if (FindName($"txt{kvp.Key}Status") is TextBlock statusText)
+                {
+                    statusText.Text = kvp.Value ? "ALARM" : "NORMAL";
                 }
             }
         }
@@ -1409,6 +1421,15 @@ namespace zalviNix.Controls
                 if (numInputSwVoltageMax != null) numInputSwVoltageMax.Style = normalStyle;
                 if (numOutputSwVoltageMin != null) numOutputSwVoltageMin.Style = normalStyle;
                 if (numOutputSwVoltageMax != null) numOutputSwVoltageMax.Style = normalStyle;
+
+                // 변경 표시(Gold)는 로컬 Background라 스타일보다 우선하므로 지운다
+                foreach (var box in new[] { numMainTrCurrentMin, numMainTrCurrentMax, numMainTrVoltageMin, numMainTrVoltageMax,
+                    numDriveTrCurrentMin, numDriveTrCurrentMax, numOverOutputMax, numLowGainMin, numTemperatureMin, numTemperatureMax,
+                    numInputSwCurrentMin, numInputSwCurrentMax, numOutputSwCurrentMin, numOutputSwCurrentMax,
+                    numInputSwVoltageMin, numInputSwVoltageMax, numOutputSwVoltageMin, numOutputSwVoltageMax })
+                {
+                    box?.ClearValue(BackgroundProperty);
+                }
                 
                 
 
@@ -1459,9 +1480,6 @@ namespace zalviNix.Controls
                     // 받은 채널과 현재 선택된 채널이 다르면 무시
                     if (thresholds.ContainsKey("Channel"))
                     {
-                        // Setting box text below fires OnThresholdValueChanged before the baseline
-                        // is updated, so a box can be briefly marked Gold; it ends unmarked only
-                        // if the final value equals the new baseline.
                         int receivedChannel = Convert.ToInt32(thresholds["Channel"]);
 
                         if (receivedChannel != _selectedChannel)
@@ -1511,17 +1529,15 @@ namespace zalviNix.Controls
 
                     if (thresholdData.ContainsKey("MinValue") && minControl != null)
                     {
-                        // Text is written before the baseline, so OnThresholdValueChanged compares
-                        // against the old baseline and may leave the box flagged as changed even
-                        // though it now matches the device.
-                        minControl.Text = thresholdData["MinValue"].ToString("F2");
+                        // 기준값을 먼저 바꿔야 OnThresholdValueChanged가 장치 값을 변경으로 표시하지 않는다
                         _originalThresholds[alarmType]["Min"] = thresholdData["MinValue"];
+                        minControl.Text = thresholdData["MinValue"].ToString("F2");
                     }
 
                     if (thresholdData.ContainsKey("MaxValue") && maxControl != null)
                     {
-                        maxControl.Text = thresholdData["MaxValue"].ToString("F2");
                         _originalThresholds[alarmType]["Max"] = thresholdData["MaxValue"];
+                        maxControl.Text = thresholdData["MaxValue"].ToString("F2");
                     }
                 }
             }
