@@ -47,6 +47,7 @@ namespace zalviNix
         private int _packetLength = 0;
         private int _lengthFieldIndex;
         private int _lengthOffset = 0;
+        private PacketParser _packetParser; // 패킷 설정 "적용" 전에는 null
         private int _recordCounter = 1;
         /// <summary>
         /// Every shown enqueue and dequeue runs on the dispatcher thread. The serial handler and
@@ -143,6 +144,10 @@ namespace zalviNix
             // 메모리 정리 타이머 정지
             _memoryCleanupTimer?.Stop();
             _memoryCleanupTimer = null;
+
+            // 닫힌 뒤에는 자동 전송과 화면 갱신도 멈춘다
+            _autoSendTimer?.Stop();
+            _uiUpdateTimer?.Stop();
         }
 
         // 메모리 정리 타이머 시작
@@ -203,6 +208,13 @@ namespace zalviNix
                 // BeginInvoke returns immediately, so the serial thread never waits on the UI.
                 // Items reach the queue in the order the events arrived.
                 Application.Current.Dispatcher.BeginInvoke(new Action(() => {
+                    // 패킷 설정이 적용되면 HEX/ASCII 모드에서는 완성된 패킷마다 한 행
+                    if (_packetParser != null && !_isJsonMode)
+                    {
+                        foreach (byte[] packet in _packetParser.AddData(dataCopy))
+                            _dataQueue.Enqueue(("RX", packet));
+                        return;
+                    }
                     _dataQueue.Enqueue(("RX", dataCopy));
                 }));
             }
@@ -530,7 +542,11 @@ namespace zalviNix
         // 송신 관련 이벤트 핸들러
         private void btnSendData_Click(object sender, RoutedEventArgs e)
         {
-            SendData(txtSendData.Text);
+            // ASCII를 고르면 글자의 ASCII 바이트를 HEX 입력과 같은 형태로 보낸다
+            string text = txtSendData.Text;
+            if (cbSendFormat.SelectedIndex == 1)
+                text = BytesToHexString(Encoding.ASCII.GetBytes(text));
+            SendData(text);
         }
         
         private void btnAddCommand_Click(object sender, RoutedEventArgs e)
@@ -1007,6 +1023,7 @@ namespace zalviNix
                                     };
                                 }
                             }
+                            continue; // 각 객체의 레코드는 위에서 이미 추가했다
                         }
                         else
                         {
@@ -2098,6 +2115,23 @@ namespace zalviNix
 
         private void btnApplyPacketSettings_Click(object sender, RoutedEventArgs e)
         {
+            try
+            {
+                byte[] headerBytes = ParseHexString(txtHeader.Text);
+                int packetLength = int.Parse(txtPacketLength.Text);
+                int lengthFieldIndex = int.Parse(txtLengthIndex.Text);
+                int lengthOffset = int.Parse(txtLengthOffset.Text);
+
+                _headerBytes = headerBytes;
+                _packetLength = packetLength;
+                _lengthFieldIndex = lengthFieldIndex;
+                _lengthOffset = lengthOffset;
+                _packetParser = new PacketParser(_headerBytes, _packetLength, _lengthFieldIndex, _lengthOffset);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"패킷 설정 오류: {ex.Message}", "오류", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         // 표시 형식 변경 이벤트 핸들러
@@ -2260,26 +2294,6 @@ namespace zalviNix
             
             // 변환된 결과를 텍스트박스에 설정
             textBox.Text = convertedLines.ToString().TrimEnd('\n');
-            
-            // 모드 토글 (HEX → ASCII → JSON → HEX)
-            if (_isHexMode)
-            {
-                _isHexMode = false;
-                _isJsonMode = false;
-            }
-            else if (_isJsonMode)
-            {
-                _isHexMode = true;
-                _isJsonMode = false;
-            }
-            else
-            {
-                _isHexMode = false;
-                _isJsonMode = true;
-            }
-            rbHexMode.IsChecked = _isHexMode;
-            rbAsciiMode.IsChecked = (!_isHexMode && !_isJsonMode);
-            rbJsonMode.IsChecked = _isJsonMode;
             
             // 변환 후 스크롤을 맨 아래로
             textBox.ScrollToEnd();
@@ -2561,6 +2575,26 @@ namespace zalviNix
             // 송수신 텍스트박스 모두 변환
             ConvertTextBoxDisplay(txtRawData);
             ConvertTextBoxDisplay(txtSentData);
+
+            // 두 상자를 같은 모드에서 변환한 뒤 한 번만 모드 토글 (HEX → ASCII → JSON → HEX)
+            if (_isHexMode)
+            {
+                _isHexMode = false;
+                _isJsonMode = false;
+            }
+            else if (_isJsonMode)
+            {
+                _isHexMode = true;
+                _isJsonMode = false;
+            }
+            else
+            {
+                _isHexMode = false;
+                _isJsonMode = true;
+            }
+            rbHexMode.IsChecked = _isHexMode;
+            rbAsciiMode.IsChecked = (!_isHexMode && !_isJsonMode);
+            rbJsonMode.IsChecked = _isJsonMode;
         }
     }
 }

@@ -15,6 +15,19 @@ namespace zalviNix.Tests
         }
 
         [Fact]
+        public void Back_to_back_frames_in_one_burst_come_out_separately()
+        {
+            // 데이터 그리드 창의 기본 패킷 설정 (헤더 FF AA, 길이 8, 길이 인덱스 2, 오프셋 0)
+            PacketParser parser = new PacketParser(new byte[] { 0xFF, 0xAA }, 8, 2, 0);
+
+            var packets = parser.AddData(new byte[] { 0xFF, 0xAA, 0x08, 0x01, 0x10, 0x20, 0x30, 0x40,
+                                                      0xFF, 0xAA, 0x08, 0x02, 0x50, 0x60, 0x70, 0x80 });
+
+            Assert.Equal(2, packets.Count);
+            Assert.Equal(new byte[] { 0xFF, 0xAA, 0x08, 0x02, 0x50, 0x60, 0x70, 0x80 }, packets[1]);
+        }
+
+        [Fact]
         public void Length_field_frame_split_over_two_calls_comes_out_whole()
         {
             // 패킷 길이 = 인덱스 2의 길이 값(3) + 3 (헤더 2 + 길이 1)
