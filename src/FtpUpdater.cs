@@ -252,6 +252,8 @@ public async Task SetLatestVersionToFtp(string newVersion, string type)
             request.UsePassive = true;
             request.UseBinary = true;
             request.KeepAlive = false;
+            // 계정과 업데이트 파일이 평문으로 오가지 않도록 TLS(FTPS)를 쓴다
+            request.EnableSsl = true;
             return request;
         }
     }

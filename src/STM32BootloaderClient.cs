@@ -574,15 +574,15 @@ namespace zalviNix
         /// <returns>응답</returns>
         private BootloaderResponse ReadResponse(byte expectedCmd)
         {
-            // 응답 대기
-            int originalTimeout = CommandTimeout;
+            // 응답 대기 (지우기처럼 ReadTimeout을 늘린 명령은 그만큼 기다린다)
+            int originalTimeout = Math.Max(CommandTimeout, _serialPort.ReadTimeout);
             int bytesRead = 0;
             byte[] buffer = new byte[RX_BUFFER_SIZE];
             DateTime startTime = DateTime.Now;
             bool headerFound = false;
 
-            // The overall wait is bounded by CommandTimeout on the wall clock. Each single read is
-            // bounded separately by the port's ReadTimeout.
+            // The overall wait is bounded on the wall clock by CommandTimeout or, if longer, the
+            // port's ReadTimeout. Each single read is bounded separately by the port's ReadTimeout.
             while (DateTime.Now.Subtract(startTime).TotalMilliseconds < originalTimeout)
             {
                 try
@@ -613,9 +613,9 @@ namespace zalviNix
                         if (bytesRead < 4)
                         {
                             byte[] temp = new byte[2];
-                            // SerialPort.Read returns up to the requested count, so the result is
-                            // checked against the number of bytes expected.
-                            if (_serialPort.Read(temp, 0, 2) == 2)
+                            // SerialPort.Read returns up to the requested count, so ReadExactly
+                            // keeps reading until the bytes expected have all arrived.
+                            if (ReadExactly(temp, 0, 2) == 2)
                             {
                                 buffer[2] = temp[0]; // 명령어
                                 buffer[3] = temp[1]; // 상태 코드
@@ -637,7 +637,7 @@ namespace zalviNix
                             {
                                 // A reply can carry at most 255 data bytes, which fits in the
                                 // 1024-byte buffer together with the 8 framing bytes.
-                                if (_serialPort.Read(buffer, 5, dataLength) == dataLength)
+                                if (ReadExactly(buffer, 5, dataLength) == dataLength)
                                 {
                                     bytesRead = 5 + dataLength;
                                 }
@@ -647,7 +647,7 @@ namespace zalviNix
                             if (bytesRead == 5 + dataLength)
                             {
                                 byte[] tail = new byte[3];
-                                if (_serialPort.Read(tail, 0, 3) == 3)
+                                if (ReadExactly(tail, 0, 3) == 3)
                                 {
                                     buffer[bytesRead++] = tail[0];
                                     buffer[bytesRead++] = tail[1];
@@ -672,6 +672,19 @@ namespace zalviNix
 
             // 타임아웃
             return new BootloaderResponse { Command = expectedCmd, Status = BL_RESP_ERROR, Data = null };
+        }
+
+        /// <summary>
+        /// count 바이트가 모두 올 때까지 읽기 (각 읽기는 ReadTimeout으로 제한)
+        /// </summary>
+        private int ReadExactly(byte[] buffer, int offset, int count)
+        {
+            int total = 0;
+            while (total < count)
+            {
+                total += _serialPort.Read(buffer, offset + total, count - total);
+            }
+            return total;
         }
 
         /// <summary>

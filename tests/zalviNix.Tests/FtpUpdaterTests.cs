@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -11,13 +13,30 @@ using Xunit;
 namespace zalviNix.Tests
 {
     /// <summary>
-    /// 테스트마다 127.0.0.1에 pyftpdlib FTP 서버를 띄우고 global의 FTP 설정을 그쪽으로 돌린다
+    /// 테스트마다 127.0.0.1에 TLS를 요구하는 pyftpdlib FTP 서버를 띄우고 global의 FTP 설정을 그쪽으로 돌린다
     /// </summary>
     public sealed class FtpUpdaterTests : IDisposable
     {
         private readonly Process _server;
         private readonly string _serverDir = Directory.CreateTempSubdirectory("ftproot").FullName;
         private readonly string _localDir = Directory.CreateTempSubdirectory("ftplocal").FullName;
+        private readonly string _certFile = Path.GetTempFileName();
+        private readonly X509Certificate2 _certificate;
+
+        // 제어와 데이터 연결 모두 TLS를 요구하는 FTP 서버: 포트, 인증서 파일, 루트 폴더
+        private const string ServerScript = @"
+import sys
+from pyftpdlib.authorizers import DummyAuthorizer
+from pyftpdlib.handlers import TLS_FTPHandler
+from pyftpdlib.servers import FTPServer
+authorizer = DummyAuthorizer()
+authorizer.add_user('tester', 'secret', sys.argv[3], perm='elradfmwMT')
+TLS_FTPHandler.authorizer = authorizer
+TLS_FTPHandler.certfile = sys.argv[2]
+TLS_FTPHandler.tls_control_required = True
+TLS_FTPHandler.tls_data_required = True
+FTPServer(('127.0.0.1', int(sys.argv[1])), TLS_FTPHandler).serve_forever()
+";
 
         public FtpUpdaterTests()
         {
@@ -26,9 +45,20 @@ namespace zalviNix.Tests
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
 
-            // Debian의 python3라야 python3-pyftpdlib 모듈이 보인다
+            // TLS만 받는 서버용 자체 서명 인증서 (PEM 한 파일에 인증서와 키)
+            using (RSA key = RSA.Create(2048))
+            {
+                CertificateRequest certRequest = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                _certificate = certRequest.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+                File.WriteAllText(_certFile, _certificate.ExportCertificatePem() + "\n" + key.ExportPkcs8PrivateKeyPem());
+            }
+#pragma warning disable SYSLIB0014 // FtpWebRequest는 이 콜백으로 서버 인증서를 검사한다
+            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => certificate != null && certificate.GetCertHashString() == _certificate.GetCertHashString();
+#pragma warning restore SYSLIB0014
+
+            // Debian의 python3라야 python3-pyftpdlib(와 TLS용 python3-openssl) 모듈이 보인다
             ProcessStartInfo info = new ProcessStartInfo("/usr/bin/python3") { RedirectStandardError = true, RedirectStandardOutput = true };
-            foreach (string arg in new[] { "-m", "pyftpdlib", "-i", "127.0.0.1", "-p", port.ToString(), "-u", "tester", "-P", "secret", "-d", _serverDir, "-w" })
+            foreach (string arg in new[] { "-c", ServerScript, port.ToString(), _certFile, _serverDir })
             {
                 info.ArgumentList.Add(arg);
             }
@@ -66,6 +96,8 @@ namespace zalviNix.Tests
             _server.Dispose();
             Directory.Delete(_serverDir, true);
             Directory.Delete(_localDir, true);
+            File.Delete(_certFile);
+            _certificate.Dispose();
         }
 
         [Fact]
