@@ -67,9 +67,9 @@ namespace zalviNix
                 return 0;
             }
 
-            // At most 8 bytes fit in a long; with length 0 the rest of the array from startIndex
-            // is read.
-            int numBytes = length > 0 ? Math.Min(length, 8) : Math.Min(bytes.Length - startIndex, 8);
+            // At most 8 bytes fit in a long, and never more than remain from startIndex; with
+            // length 0 the rest of the array from startIndex is read.
+            int numBytes = Math.Min(length > 0 ? Math.Min(length, 8) : 8, bytes.Length - startIndex);
             long value = 0;
 
             for (int i = 0; i < numBytes; i++)
@@ -87,9 +87,13 @@ namespace zalviNix
         public static long ToSignedInteger(byte[] bytes, int startIndex = 0, int length = 0)
         {
             long value = ToInteger(bytes, startIndex, length);
+            if (bytes == null)
+            {
+                return value;
+            }
             // Must match the count ToInteger used so the sign bit sits in the top byte actually
             // read.
-            int numBytes = length > 0 ? Math.Min(length, 8) : Math.Min(bytes.Length - startIndex, 8);
+            int numBytes = Math.Min(length > 0 ? Math.Min(length, 8) : 8, bytes.Length - startIndex);
 
             // 부호 비트 확인
             long signMask = 1L << ((numBytes * 8) - 1);

@@ -77,6 +77,18 @@ namespace zalviNix
                     else if (_lengthFieldIndex >= 0 && searchIndex + _lengthFieldIndex < _bufferIndex)
                     {
                         packetLength = _buffer[searchIndex + _lengthFieldIndex] + _lengthOffset;
+                        // A length of zero or less is no frame, so this header is skipped.
+                        if (packetLength <= 0)
+                        {
+                            searchIndex++;
+                            continue;
+                        }
+                    }
+                    else if (_lengthFieldIndex >= 0)
+                    {
+                        // The length field has not arrived yet, so the header is kept for the
+                        // next call.
+                        break;
                     }
                     else
                     {

@@ -934,8 +934,9 @@ namespace zalviNix
                 int batchSize = _isJsonMode ? 5 : BATCH_SIZE;
                 int processed = Math.Min(_dataQueue.Count, batchSize);
                 // Returning here still passes through the finally block, so _isProcessingData is
-                // reset.
-                if (processed == 0) return;
+                // reset. Records still waiting in _batchRecords are flushed below even when the
+                // queue is empty.
+                if (processed == 0 && _batchRecords.Count == 0) return;
                 
                 // 처리 시작 로그 (100번째 레코드마다)
                 bool isFirstBatch = (_recordCounter % 100) == 0;
@@ -984,7 +985,8 @@ namespace zalviNix
                             jsonChunk = BytesToAsciiString(data);
                         }
                         
-                        // 버퍼에 추가
+                        // 버퍼에 추가 (남아 있던 조각의 타임아웃은 이번 수신 전의 시각으로 판단)
+                        bool jsonTimedOut = (DateTime.Now - _lastJsonReceiveTime).TotalMilliseconds > JSON_TIMEOUT_MS && _jsonBuffer.Length > 0;
                         _jsonBuffer.Append(jsonChunk);
                         _lastJsonReceiveTime = DateTime.Now;
                         
@@ -1028,7 +1030,7 @@ namespace zalviNix
                         else
                         {
                             // 완전한 JSON이 없으면 타임아웃 체크
-                            if ((DateTime.Now - _lastJsonReceiveTime).TotalMilliseconds > JSON_TIMEOUT_MS && _jsonBuffer.Length > 0)
+                            if (jsonTimedOut)
                             {
                                 // 타임아웃으로 강제 처리
                                 record.SetParsedField("raw_data", _jsonBuffer.ToString());
@@ -1073,7 +1075,7 @@ namespace zalviNix
                 }
                 
                 // 배치 업데이트 최적화
-                if (processedRecords.Count > 0)
+                if (processedRecords.Count > 0 || _batchRecords.Count > 0)
                 {
                     // _batchRecords에 모든 처리된 레코드 추가
                     _batchRecords.AddRange(processedRecords);
@@ -1853,6 +1855,12 @@ namespace zalviNix
                     {
                         record.SetParsedField(cachedField.Key, cachedField.Value?.ToString() ?? "");
                     }
+                    // 열이 초기화된 뒤에도 캐시된 필드가 보이도록 없는 열을 추가
+                    List<string> missingKeys = _jsonCache[jsonString].Keys.Where(key => !_jsonColumns.Contains(key)).ToList();
+                    if (missingKeys.Count > 0)
+                    {
+                        Application.Current.Dispatcher.BeginInvoke(new Action(() => UpdateJsonColumns(missingKeys)), System.Windows.Threading.DispatcherPriority.Background);
+                    }
                     return;
                 }
                 
@@ -2218,13 +2226,13 @@ namespace zalviNix
                 dgSerialData.ItemsSource = _dataRecords;
             }
 
-            // JSON 모드 전환 시에만 기존 데이터 재처리 (병렬 처리)
-            if (_dataRecords.Count > MAX_JSON_CACHE_SIZE) // 50개 초과일 때만 병렬 처리
+            // JSON 모드 전환 시에만 기존 데이터 재처리 (레코드 목록은 UI 스레드에서만 다룬다)
+            if (_dataRecords.Count > MAX_JSON_CACHE_SIZE) // 50개 초과일 때는 이 클릭 뒤 Background 우선순위로
             {
-                Task.Run(() =>
+                Dispatcher.BeginInvoke(new Action(() =>
                 {
                     ReprocessExistingDataAsJson();
-                });
+                }), System.Windows.Threading.DispatcherPriority.Background);
             }
             else if (_dataRecords.Count > 0)
             {

@@ -123,8 +123,16 @@ namespace zalviNix
                 }
                 // The save confirmation is logged after the copy, so it is not part of the saved
                 // file.
-                File.WriteAllText(saveFileDialog.FileName, logContent, Encoding.UTF8);
-                LogMessage($"Log saved to {saveFileDialog.FileName}", LogType.System);
+                try
+                {
+                    File.WriteAllText(saveFileDialog.FileName, logContent, Encoding.UTF8);
+                    LogMessage($"Log saved to {saveFileDialog.FileName}", LogType.System);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show($"로그 저장 중 오류가 발생했습니다: {ex.Message}", "오류",
+                        MessageBoxButton.OK, MessageBoxImage.Error);
+                }
             }
         }
         

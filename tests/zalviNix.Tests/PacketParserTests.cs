@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using Xunit;
 
 namespace zalviNix.Tests
@@ -37,6 +38,23 @@ namespace zalviNix.Tests
             var packets = parser.AddData(new byte[] { 0x22, 0x33 });
 
             Assert.Equal(new byte[] { 0xAA, 0x55, 0x03, 0x11, 0x22, 0x33 }, Assert.Single(packets));
+        }
+
+        [Fact]
+        public void Zero_length_field_is_skipped_and_a_header_waits_for_its_length_field()
+        {
+            // 길이 0 + 오프셋 0 = 0바이트 프레임: 건너뛰고 뒤따르는 프레임을 찾아야 함 (멈추지 않고)
+            PacketParser zeroLength = new PacketParser(new byte[] { 0xAA, 0x55 }, lengthFieldIndex: 2);
+            var parsed = Task.Run(() => zeroLength.AddData(new byte[] { 0xAA, 0x55, 0x00, 0xAA, 0x55, 0x03 }));
+            Assert.True(parsed.Wait(2000));
+            Assert.Equal(new byte[] { 0xAA, 0x55, 0x03 }, Assert.Single(parsed.Result));
+
+            // 길이 필드(인덱스 3)가 다음 수신에 오는 프레임: 헤더를 버리지 않고 기다려야 함
+            PacketParser parser = new PacketParser(new byte[] { 0xAA, 0x55 }, lengthFieldIndex: 3, lengthOffset: 4);
+            Assert.Empty(parser.AddData(new byte[] { 0xAA, 0x55, 0x01 }));
+            var packets = parser.AddData(new byte[] { 0x02, 0x11, 0x22 });
+
+            Assert.Equal(new byte[] { 0xAA, 0x55, 0x01, 0x02, 0x11, 0x22 }, Assert.Single(packets));
         }
     }
 }
