@@ -225,8 +225,8 @@ namespace zalviNix
 
         private void SaveButton_Click(object sender, RoutedEventArgs e)
         {
-            SaveToJson();
-            MessageBox.Show("테이블 데이터가 저장되었습니다.", "저장 완료", MessageBoxButton.OK, MessageBoxImage.Information);
+            if (SaveToJson())
+                MessageBox.Show("테이블 데이터가 저장되었습니다.", "저장 완료", MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
         private void LoadButton_Click(object sender, RoutedEventArgs e)
@@ -241,8 +241,14 @@ namespace zalviNix
             {
                 try
                 {
+                    // 불러오지 못한 파일은 저장 경로로 삼지 않는다 (다음 저장이 그 파일을 덮어쓰지 않도록)
+                    string previousPath = _jsonFilePath;
                     _jsonFilePath = openFileDialog.FileName;
-                    LoadFromJson();
+                    if (!LoadFromJson())
+                    {
+                        _jsonFilePath = previousPath;
+                        return;
+                    }
                     UpdateDataGrid();
                     UpdateChart();
                     MessageBox.Show("테이블 데이터를 불러왔습니다.", "불러오기 완료", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -560,6 +566,8 @@ namespace zalviNix
             // 데이터 수집
             var items = _currentCategory.Items.ToList();
             if (items.Count == 0) return;
+            // 한 행뿐이면 0 / 0이 되지 않도록 x 간격 수는 최소 1 (점은 왼쪽 끝에 놓인다)
+            int xSegments = Math.Max(1, items.Count - 1);
 
             double margin = 40;
             // The 40 px margin on each side holds the labels and title. A canvas narrower than 80
@@ -650,9 +658,9 @@ namespace zalviNix
             
             for (int i = 0; i < items.Count; i++)
             {
-                // With exactly one item, 0 / 0 gives NaN for x. The same formula repeats in the
-                // polyline, marker and label loops below, and all of them must stay in step.
-                double x = margin + ((double)i / (items.Count - 1)) * chartAreaWidth;
+                // The same formula repeats in the polyline, marker and label loops below, and all
+                // of them must stay in step.
+                double x = margin + ((double)i / xSegments) * chartAreaWidth;
                 double y = chartHeight - margin - ((items[i].DataValue - minValue) / valueRange) * chartAreaHeight;
                 points.Add(new Point(x, y));
             }
@@ -686,7 +694,7 @@ namespace zalviNix
 
             for (int i = 0; i < items.Count; i++)
             {
-                double x = margin + ((double)i / (items.Count - 1)) * chartAreaWidth;
+                double x = margin + ((double)i / xSegments) * chartAreaWidth;
                 double y = chartHeight - margin - ((items[i].DataValue - minValue) / valueRange) * chartAreaHeight;
                 polyline.Points.Add(new Point(x, y));
             }
@@ -698,7 +706,7 @@ namespace zalviNix
             
             for (int i = 0; i < items.Count; i += maxPointsToShow)
             {
-                double x = margin + ((double)i / (items.Count - 1)) * chartAreaWidth;
+                double x = margin + ((double)i / xSegments) * chartAreaWidth;
                 double y = chartHeight - margin - ((items[i].DataValue - minValue) / valueRange) * chartAreaHeight;
                 
                 var dataPoint = new Ellipse
@@ -738,7 +746,7 @@ namespace zalviNix
             int labelInterval = Math.Max(1, items.Count / 8); // 약 8개 레이블만 표시
             for (int i = 0; i < items.Count; i += labelInterval)
             {
-                double x = margin + ((double)i / (items.Count - 1)) * chartAreaWidth;
+                double x = margin + ((double)i / xSegments) * chartAreaWidth;
                 
                 var xLabel = new TextBlock
                 {
@@ -779,10 +787,10 @@ namespace zalviNix
             ChartCanvas.Children.Add(dataCount);
         }
 
-        private void SaveToJson()
+        private bool SaveToJson()
         {
-            // Errors are reported rather than thrown. Callers such as SaveButton_Click therefore
-            // still show their success message after a failed write.
+            // Errors are reported rather than thrown; the result tells SaveButton_Click whether to
+            // show its success message.
             try
             {
                 var options = new JsonSerializerOptions
@@ -794,14 +802,19 @@ namespace zalviNix
                 // List<TableCategory>.
                 string json = JsonSerializer.Serialize(_categories, options);
                 File.WriteAllText(_jsonFilePath, json);
+                return true;
             }
             catch (Exception ex)
             {
                 MessageBox.Show($"데이터 저장 중 오류가 발생했습니다: {ex.Message}", "저장 오류", MessageBoxButton.OK, MessageBoxImage.Error);
+                return false;
             }
         }
 
-        private void LoadFromJson()
+        /// <summary>
+        /// Returns false when the file could not be read or parsed; the error is already shown.
+        /// </summary>
+        private bool LoadFromJson()
         {
             try
             {
@@ -835,7 +848,9 @@ namespace zalviNix
             catch (Exception ex)
             {
                 MessageBox.Show($"데이터 로드 중 오류가 발생했습니다: {ex.Message}", "로드 오류", MessageBoxButton.OK, MessageBoxImage.Error);
+                return false;
             }
+            return true;
         }
 
         private void ExportToCsv(string fileName)
