@@ -632,6 +632,12 @@ namespace zalviNix.Controls
                     
                             // 16진수 데이터를 바이트 배열로 변환
                             byte[]? data = ConvertHexStringToBytes(hexData);
+                            // 잘못된 16진수 행은 건너뛰고 나머지 선택 행은 계속 전송
+                            if (data == null)
+                            {
+                                AddToLog($"유효하지 않은 16진수 형식입니다: {canId}");
+                                continue;
+                            }
                             // The first data byte is overwritten with the counter modulo 256. For
                             // example, counter 257 puts 0x01 in that byte. The counter field in
                             // the JSON keeps the full value.

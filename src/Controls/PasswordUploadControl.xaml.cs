@@ -47,7 +47,8 @@ public partial class PasswordUploadControl : UserControl
             return;
         }
 
-        if (PasswordBox.Password != "9152")
+        // 비밀번호는 코드가 아닌 설정(UploadPassword)에서 읽어 다시 빌드하지 않고 바꿀 수 있다
+        if (PasswordBox.Password != Properties.Settings.Default.UploadPassword)
         {
             MessageBox.Show("비밀번호가 올바르지 않습니다.", "인증 실패", MessageBoxButton.OK, MessageBoxImage.Warning);
             PasswordBox.Clear();

@@ -1582,12 +1582,12 @@ namespace zalviNix.Controls
             try
             {
                 int currentIndex = 1;
+                // The channel is captured once, so switching channels during the delays still
+                // sends the remaining items to the channel that was edited.
+                int selectedChannel = _selectedChannel; // ← 여기서 채널 캡처
                 foreach (var setting in changedSettings)
                 {
                     string alarmType = setting.Key;
-                    // The channel is read on each iteration, so switching channels during the
-                    // delays sends the remaining items to the new channel.
-                    int selectedChannel = _selectedChannel; // ← 여기서 채널 캡처
 
                     string alarmTypeJson = JsonConvert.SerializeObject(new
                     {
@@ -1618,10 +1618,20 @@ namespace zalviNix.Controls
                 // 모든 명령 전송 완료 후 UI 업데이트
                 Dispatcher.Invoke(() =>
                 {
-                    // The baselines are rebased without any device acknowledgement, so a command
-                    // the device rejects still clears the highlight.
-                    UpdateOriginalValues();
+                    // Only the values sent become the baseline, without any device
+                    // acknowledgement. A box edited during the delays is checked again against it,
+                    // so its edit stays marked and goes out with the next apply.
+                    foreach (var setting in changedSettings)
+                    {
+                        _originalThresholds[setting.Key]["Min"] = setting.Value.MinValue ?? _originalThresholds[setting.Key]["Min"];
+                        _originalThresholds[setting.Key]["Max"] = setting.Value.MaxValue ?? _originalThresholds[setting.Key]["Max"];
+                    }
                     ResetChangedStyles();
+                    foreach (string alarmType in _changedThresholds.Keys.ToList())
+                    {
+                        if (FindName($"num{alarmType}Min") is TextBox minBox && minBox.IsEnabled) OnThresholdValueChanged(minBox, null);
+                        if (FindName($"num{alarmType}Max") is TextBox maxBox && maxBox.IsEnabled) OnThresholdValueChanged(maxBox, null);
+                    }
                     _isApplyingChanges = false;
                 });
             }

@@ -37,7 +37,8 @@ public partial class VersionUploadControl : UserControl
             return;
         }
 
-        if (PasswordBox.Password != "9152")
+        // 비밀번호는 코드가 아닌 설정(UploadPassword)에서 읽는다
+        if (PasswordBox.Password != Properties.Settings.Default.UploadPassword)
         {
             MessageBox.Show("비밀번호가 올바르지 않습니다.", "인증 실패", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;

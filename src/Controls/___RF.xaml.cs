@@ -27,10 +27,11 @@ namespace zalviNix.Controls
         /// anything on its own.
         /// </summary>
         private bool _isComboBoxInitializing = false; // ComboBox 초기화 중인지 확인하는 플래그 추가
+        private bool _isDeviceUpdate = false; // 장치 상태로 값을 채우는 중 (편집 표시 안 함)
 
         /// <summary>
-        /// Values pushed in by UpdateFromRfaStatus after Loaded also raise TextChanged and
-        /// SelectionChanged, so polled updates highlight fields the same way operator edits do.
+        /// Values pushed in by UpdateFromRfaStatus do not highlight fields, and fields the operator
+        /// has edited but not applied keep their text.
         /// </summary>
         public RF_TxRxContrl()
         {
@@ -47,8 +48,8 @@ namespace zalviNix.Controls
         /// </summary>
         private void TextBox_TextChanged(object sender, TextChangedEventArgs e)
         {
-            // 초기 로딩 중이면 이벤트 무시
-            if (_isInitialLoad)
+            // 초기 로딩 중이거나 장치 값을 채우는 중이면 이벤트 무시
+            if (_isInitialLoad || _isDeviceUpdate)
                 return;
 
             // The handler comes from the implicit TextBox style, so it runs for every styled
@@ -69,11 +70,9 @@ namespace zalviNix.Controls
         private void ComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // 초기화 중이거나 초기 로딩 중이면 이벤트 무시
-            if (_isInitialLoad || _isComboBoxInitializing)
+            if (_isInitialLoad || _isComboBoxInitializing || _isDeviceUpdate)
                 return;
 
-            // Also runs when UpdateRxStatus sets SelectedIndex, not only when the operator picks
-            // an item.
             if (sender is ComboBox comboBox)
             {
                 // 배경색을 옅은 노란색으로 변경
@@ -449,22 +448,23 @@ namespace zalviNix.Controls
             // The device gets the new state: true when the button just switched to ON.
             bool actionState = !isCurrentlyOn; // ON이면 true, OFF면 false
 
+            // JSON 명령 생성 및 전송 (보내지 못하면 버튼은 그대로)
+            if (!SendGpioCommand(gpioName, actionState))
+                return;
+
             // UI 업데이트
             button.Content = newState;
-            // The button text is treated as the true line state, and it is changed before sending,
-            // so a failed or unconnected send still leaves the UI toggled.
+            // The button text is treated as the true line state, so it changes only after the
+            // command was sent.
             button.Background = isCurrentlyOn 
                 ? new SolidColorBrush(Color.FromRgb(93, 109, 126))  // #5d6d7e (OFF 색상)
                 : new SolidColorBrush(Color.FromRgb(67, 97, 238));   // #4361ee (ON 색상)
-
-            // JSON 명령 생성 및 전송
-            SendGpioCommand(gpioName, actionState);
         }
 
         /// <summary>
-        /// GPIO 제어 JSON 명령 전송
+        /// GPIO 제어 JSON 명령 전송, 보냈으면 true
         /// </summary>
-        private void SendGpioCommand(string gpioName, bool action)
+        private bool SendGpioCommand(string gpioName, bool action)
         {
             try
             {
@@ -492,6 +492,7 @@ namespace zalviNix.Controls
                         {
                             // 이벤트 발생시켜 MainWindow에서 로그 처리
                             LogMessageRequested?.Invoke(this, new LogMessageEventArgs($"GPIO 제어: {gpioName} {action} 명령 전송"));
+                            return true;
                         }
                         else
                         {
@@ -510,6 +511,7 @@ namespace zalviNix.Controls
                 // the UI.
                 LogMessageRequested?.Invoke(this, new LogMessageEventArgs($"GPIO 제어 오류 ({gpioName}): {ex.Message}"));
             }
+            return false;
         }
         
         /// <summary>
@@ -519,6 +521,7 @@ namespace zalviNix.Controls
         {
             try
             {
+                _isDeviceUpdate = true;
                 // Nested objects are deserialized as JObject, so ToString() below turns them back
                 // into JSON text to parse one level further down.
                 var jsonDict = JsonConvert.DeserializeObject<Dictionary<string, object>>(jsonData);
@@ -561,6 +564,18 @@ namespace zalviNix.Controls
             {
                 // JSON 파싱 오류는 조용히 넘어감 (주기적 폴링이므로)
             }
+            finally
+            {
+                _isDeviceUpdate = false;
+            }
+        }
+
+        /// <summary>
+        /// 운용자가 고치고 아직 적용하지 않은 필드 (옅은 노란색 배경)
+        /// </summary>
+        private static bool IsEdited(Control control)
+        {
+            return control.Background is SolidColorBrush brush && brush.Color == Color.FromRgb(255, 255, 208);
         }
         
         /// <summary>
@@ -608,23 +623,22 @@ namespace zalviNix.Controls
                 }
                 
                 // APC(ALC) 설정값 업데이트
-                if (txStatus.ContainsKey("apc_alc") && ApcAlc != null)
+                if (txStatus.ContainsKey("apc_alc") && ApcAlc != null && !IsEdited(ApcAlc))
                 {
                     double apcAlc = Convert.ToDouble(txStatus["apc_alc"]);
-                    // Setting Text raises TextChanged, so the field is highlighted once Loaded has
-                    // fired.
+                    // Setting Text raises TextChanged, which ignores it while _isDeviceUpdate is set.
                     ApcAlc.Text = apcAlc.ToString("F1");
                 }
                 
                 // FEM 연결 설정값 업데이트
-                if (txStatus.ContainsKey("fem_connect") && FemConnect != null)
+                if (txStatus.ContainsKey("fem_connect") && FemConnect != null && !IsEdited(FemConnect))
                 {
                     double femConnect = Convert.ToDouble(txStatus["fem_connect"]);
                     FemConnect.Text = femConnect.ToString("F1");
                 }
                 
                 // Gain Offset 설정값 업데이트
-                if (txStatus.ContainsKey("gain_offset") && GainOffset != null)
+                if (txStatus.ContainsKey("gain_offset") && GainOffset != null && !IsEdited(GainOffset))
                 {
                     double gainOffset = Convert.ToDouble(txStatus["gain_offset"]);
                     GainOffset.Text = gainOffset.ToString("F1");
@@ -643,7 +657,7 @@ namespace zalviNix.Controls
             try
             {
                 // 주파수 업데이트
-                if (rxStatus.ContainsKey("frequency") && RxFreq != null)
+                if (rxStatus.ContainsKey("frequency") && RxFreq != null && !IsEdited(RxFreq))
                 {
                     // The device reports Hz while the box shows kHz, e.g. 2400000 becomes "2400".
                     double frequency = Convert.ToDouble(rxStatus["frequency"]);
@@ -677,7 +691,7 @@ namespace zalviNix.Controls
                 }
                 
                 // AGC1 값 업데이트
-                if (rxStatus.ContainsKey("agc1") && AGC1 != null)
+                if (rxStatus.ContainsKey("agc1") && AGC1 != null && !IsEdited(AGC1))
                 {
                     double agc1 = Convert.ToDouble(rxStatus["agc1"]);
                     // Shown with two decimals, while the tx fields use one.
@@ -685,28 +699,28 @@ namespace zalviNix.Controls
                 }
                 
                 // AGC2 값 업데이트
-                if (rxStatus.ContainsKey("agc2") && AGC2 != null)
+                if (rxStatus.ContainsKey("agc2") && AGC2 != null && !IsEdited(AGC2))
                 {
                     double agc2 = Convert.ToDouble(rxStatus["agc2"]);
                     AGC2.Text = agc2.ToString("F2");
                 }
                 
                 // AGC3 값 업데이트
-                if (rxStatus.ContainsKey("agc3") && AGC3 != null)
+                if (rxStatus.ContainsKey("agc3") && AGC3 != null && !IsEdited(AGC3))
                 {
                     double agc3 = Convert.ToDouble(rxStatus["agc3"]);
                     AGC3.Text = agc3.ToString("F2");
                 }
                 
                 // Gain Offset 값 업데이트
-                if (rxStatus.ContainsKey("rx_gain_offset") && RxGainOffset != null)
+                if (rxStatus.ContainsKey("rx_gain_offset") && RxGainOffset != null && !IsEdited(RxGainOffset))
                 {
                     double rxGainOffset = Convert.ToDouble(rxStatus["rx_gain_offset"]);
                     RxGainOffset.Text = rxGainOffset.ToString("F2");
                 }
                 
                 // 모드 업데이트
-                if (rxStatus.ContainsKey("mode") && RxMode != null)
+                if (rxStatus.ContainsKey("mode") && RxMode != null && !IsEdited(RxMode))
                 {
                     int mode = Convert.ToInt32(rxStatus["mode"]);
                     // Out-of-range indexes are ignored, so the current selection stays.
@@ -719,7 +733,7 @@ namespace zalviNix.Controls
                 }
 
                 // 전송 속도 업데이트
-                if (rxStatus.ContainsKey("speed") && RxSpeed != null)
+                if (rxStatus.ContainsKey("speed") && RxSpeed != null && !IsEdited(RxSpeed))
                 {
                     int speed = Convert.ToInt32(rxStatus["speed"]);
                     if (speed >= 0 && speed < RxSpeed.Items.Count)

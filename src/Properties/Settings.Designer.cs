@@ -56,5 +56,12 @@ namespace zalviNix.Properties
             get { return (string)this["FirmwareServerPath"]; }
             set { this["FirmwareServerPath"] = value; }
         }
+
+        [System.Configuration.ApplicationScopedSetting]
+        [System.Configuration.DefaultSettingValue("9152")]
+        public string UploadPassword
+        {
+            get { return (string)this["UploadPassword"]; }
+        }
     }
 }
