@@ -11,7 +11,7 @@ using Newtonsoft.Json;
 namespace zalviNix.Controls
 {
     /// <summary>
-    /// 송수신RF.xaml에 대한 상호 작용 논리 (송신/수신 RF 통합 컨트롤)
+    /// RF_TxRxContrl.xaml에 대한 상호 작용 논리 (송신/수신 RF 통합 컨트롤)
     /// </summary>
     public partial class RF_TxRxContrl : UserControl
     {
