@@ -1,15 +1,5 @@
-	#nullable disable
-#pragma warning disable CS1591
-#pragma warning disable CS0168
-#pragma warning disable CS0219
-
 namespace zalviNix {
-    
-    
-    /// <summary>
-    /// SerialLogWindow
-    /// </summary>
-    public partial class SerialLogWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector {
+    public partial class SerialLogWindow : System.Windows.Window {
 
         /// <summary>
         /// Restores saved display preferences from SerialLogSettings.json in the program folder.
