@@ -575,7 +575,7 @@ namespace zalviNix
         private BootloaderResponse ReadResponse(byte expectedCmd)
         {
             // 응답 대기 (지우기처럼 ReadTimeout을 늘린 명령은 그만큼 기다린다)
-            int originalTimeout = Math.Max(CommandTimeout, _serialPort.ReadTimeout);
+            int responseTimeout = Math.Max(CommandTimeout, _serialPort.ReadTimeout);
             int bytesRead = 0;
             byte[] buffer = new byte[RX_BUFFER_SIZE];
             DateTime startTime = DateTime.Now;
@@ -583,7 +583,7 @@ namespace zalviNix
 
             // The overall wait is bounded on the wall clock by CommandTimeout or, if longer, the
             // port's ReadTimeout. Each single read is bounded separately by the port's ReadTimeout.
-            while (DateTime.Now.Subtract(startTime).TotalMilliseconds < originalTimeout)
+            while (DateTime.Now.Subtract(startTime).TotalMilliseconds < responseTimeout)
             {
                 try
                 {

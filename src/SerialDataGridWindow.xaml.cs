@@ -409,13 +409,13 @@ namespace zalviNix
                     var itemsSource = lvByteFields.ItemsSource as ObservableCollection<ByteFieldDefinition>;
                     if (itemsSource != null)
                     {
-                        int removedIdx = itemsSource.IndexOf(draggedData as ByteFieldDefinition);
+                        int draggedIdx = itemsSource.IndexOf(draggedData as ByteFieldDefinition);
                         int targetIdx = itemsSource.IndexOf(target.DataContext as ByteFieldDefinition);
                         
-                        if (removedIdx != -1 && targetIdx != -1)
+                        if (draggedIdx != -1 && targetIdx != -1)
                         {
                             // 순서 변경
-                            itemsSource.Move(removedIdx, targetIdx);
+                            itemsSource.Move(draggedIdx, targetIdx);
                             
                             // 바이트 필드 인덱스 업데이트
                             UpdateByteFieldIndices(itemsSource);
@@ -939,8 +939,8 @@ namespace zalviNix
                 if (processed == 0 && _batchRecords.Count == 0) return;
                 
                 // 처리 시작 로그 (100번째 레코드마다)
-                bool isFirstBatch = (_recordCounter % 100) == 0;
-                if (isFirstBatch)
+                bool shouldLogBatch = (_recordCounter % 100) == 0;
+                if (shouldLogBatch)
                 {
                     System.Diagnostics.Debug.WriteLine($"Starting batch process: {processed} records in {(_isJsonMode ? "JSON" : "Hex")} mode");
                 }
@@ -979,7 +979,7 @@ namespace zalviNix
                         }
                         catch (Exception ex)
                         {
-                            if (isFirstBatch)
+                            if (shouldLogBatch)
                                 System.Diagnostics.Debug.WriteLine($"UTF8 conversion failed: {ex.Message}");
                             // 변환 실패시 ASCII로 시도
                             jsonChunk = BytesToAsciiString(data);
@@ -2493,12 +2493,12 @@ namespace zalviNix
             HashSet<string> allJsonKeys = new HashSet<string>();
             
             // 빠른 처리를 위해 배치 단위로 나누어 처리
-            const int BATCH_SIZE = 20;
+            const int REPROCESS_BATCH_SIZE = 20;
             int totalRecords = _dataRecords.Count;
             
-            for (int batchStart = 0; batchStart < totalRecords; batchStart += BATCH_SIZE)
+            for (int batchStart = 0; batchStart < totalRecords; batchStart += REPROCESS_BATCH_SIZE)
             {
-                int batchEnd = Math.Min(batchStart + BATCH_SIZE, totalRecords);
+                int batchEnd = Math.Min(batchStart + REPROCESS_BATCH_SIZE, totalRecords);
                 
                 // 배치 내의 레코드 처리
                 for (int i = batchStart; i < batchEnd; i++)
@@ -2555,7 +2555,7 @@ namespace zalviNix
                 }
                 
                 // 배치 사이에 잠시 대기
-                if (batchStart + BATCH_SIZE < totalRecords)
+                if (batchStart + REPROCESS_BATCH_SIZE < totalRecords)
                 {
                     System.Threading.Thread.Sleep(1);
                 }

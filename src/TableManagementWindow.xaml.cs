@@ -702,9 +702,9 @@ namespace zalviNix
             ChartCanvas.Children.Add(polyline);
 
             // 데이터 포인트 그리기 (데이터 개수가 많을 경우 일부만 표시)
-            int maxPointsToShow = Math.Max(1, items.Count / 20); // 약 20개 포인트만 표시
+            int pointInterval = Math.Max(1, items.Count / 20); // 약 20개 포인트만 표시
             
-            for (int i = 0; i < items.Count; i += maxPointsToShow)
+            for (int i = 0; i < items.Count; i += pointInterval)
             {
                 double x = margin + ((double)i / xSegments) * chartAreaWidth;
                 double y = chartHeight - margin - ((items[i].DataValue - minValue) / valueRange) * chartAreaHeight;

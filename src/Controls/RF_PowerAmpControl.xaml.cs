@@ -1589,7 +1589,7 @@ namespace zalviNix.Controls
                 {
                     string alarmType = setting.Key;
 
-                    string alarmTypeJson = JsonConvert.SerializeObject(new
+                    string thresholdJson = JsonConvert.SerializeObject(new
                     {
                         AlarmType = alarmType,
                         Channel = selectedChannel,
@@ -1601,7 +1601,7 @@ namespace zalviNix.Controls
                     AdditionalSettingChanged?.Invoke(this, new PowerAmpControlEventArgs
                     {
                         CommandType = PowerAmpCommandType.SET_ALARM_THRESHOLD,
-                        JsonData = alarmTypeJson
+                        JsonData = thresholdJson
                     });
 
                     // 마지막이 아니면 잠시 대기
