@@ -56,14 +56,7 @@ namespace zalviNix
             {
                 _remotePath = "/homes/otauser/TORDERO/Tordero_mirozo_4Device/winOTA";
             }
-            try
-            {
-                _localPath = AppDomain.CurrentDomain.BaseDirectory;
-            }
-            catch
-            {
-                _localPath = AppDomain.CurrentDomain.BaseDirectory;
-            }
+            _localPath = AppDomain.CurrentDomain.BaseDirectory;
             _currentVersion = global.version;
         }
 

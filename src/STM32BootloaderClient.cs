@@ -630,7 +630,7 @@ namespace zalviNix
                             buffer[4] = b;
                             bytesRead = 5;
 
-                            int dataLength = (int)b;
+                            int dataLength = b;
 
                             // 데이터 읽기
                             if (dataLength > 0)

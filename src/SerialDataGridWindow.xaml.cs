@@ -457,8 +457,8 @@ namespace zalviNix
             // returns that item.
             while (current != null)
             {
-                if (current is T)
-                    return (T)current;
+                if (current is T match)
+                    return match;
                     
                 current = VisualTreeHelper.GetParent(current);
             }

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using zalviNix.Controls;
 using System.Windows.Threading;
 using System.Text.Json.Serialization;
 using System.IO;
@@ -206,9 +205,6 @@ namespace zalviNix.Controls
                             txtMsgId.Text = loadedSettings.MsgId;
                         
                         // Send Settings 불러오기
-                        var txtSendInterval = this.FindName("txtSendInterval") as System.Windows.Controls.TextBox;
-                        var cbCanSpeed = this.FindName("cbCanSpeed") as System.Windows.Controls.ComboBox;
-                        
                         if (txtSendInterval != null)
                             txtSendInterval.Text = loadedSettings.SendInterval;
                         // An out-of-range saved index is ignored, and the XAML default of 500 kbps
@@ -332,9 +328,6 @@ namespace zalviNix.Controls
                 };
                 
                 // Send Settings 저장
-                var txtSendInterval = this.FindName("txtSendInterval") as TextBox;
-                var cbCanSpeed = this.FindName("cbCanSpeed") as ComboBox;
-                
                 if (txtSendInterval != null)
                     settings.SendInterval = txtSendInterval.Text;
                 if (cbCanSpeed != null)
@@ -641,7 +634,7 @@ namespace zalviNix.Controls
                             // The first data byte is overwritten with the counter modulo 256. For
                             // example, counter 257 puts 0x01 in that byte. The counter field in
                             // the JSON keeps the full value.
-                            if (data != null && data.Length > 0)
+                            if (data.Length > 0)
                             {
                                 // 데이터의 첫 번째 바이트를 송신 카운터로 설정
                                 data[0] = (byte)(_sendCounter % 256);
@@ -652,7 +645,7 @@ namespace zalviNix.Controls
                             {
                                 type = "can_send",
                                 id = canId,
-                                data = BitConverter.ToString(data!).Replace("-", ""), // HEX 문자열
+                                data = BitConverter.ToString(data).Replace("-", ""), // HEX 문자열
                                 counter = _sendCounter,  // 송신 카운터 추가
                                 timestamp = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff")
                             };
@@ -662,7 +655,7 @@ namespace zalviNix.Controls
                             // Every selected row in one tick is sent with the same counter value.
                             if (jaySerial.SendString(json))
                             {
-                                string formattedData = BitConverter.ToString(data!).Replace("-", " ");
+                                string formattedData = BitConverter.ToString(data).Replace("-", " ");
                                 AddToLog($"TX[{_sendCounter}]: {canId} - {formattedData}");
                             }
                             else

@@ -21,7 +21,7 @@ public partial class PasswordUploadControl : UserControl
     /// </summary>
     private void InitializeVersion()
     {
-        var version = @global.version;
+        var version = global.version;
         // An empty version keeps the same placeholder text as the XAML default.
         if (!string.IsNullOrEmpty(version))
         {

@@ -1200,67 +1200,56 @@ namespace zalviNix.Controls
 
                 // MainTrCurrent
                 var changedSettings = new Dictionary<string, AlarmThresholdSettings>();
-                bool mainCurrentChanged = IsThresholdChanged("MainTrCurrent");
-                if (numMainTrCurrentMin != null && numMainTrCurrentMax != null && mainCurrentChanged)
+                if (numMainTrCurrentMin != null && numMainTrCurrentMax != null && IsThresholdChanged("MainTrCurrent"))
                 {
-                    var currentSettings = CreateThresholdSettings("MainTrCurrent", numMainTrCurrentMin, numMainTrCurrentMax, "V");
-                    changedSettings["MainTrCurrent"] = currentSettings;
+                    changedSettings["MainTrCurrent"] = CreateThresholdSettings("MainTrCurrent", numMainTrCurrentMin, numMainTrCurrentMax, "V");
                 }
                 // MainTrVoltage
                 if (numMainTrVoltageMin != null && numMainTrVoltageMax != null && IsThresholdChanged("MainTrVoltage"))
                 {
-                    var voltageSettings = CreateThresholdSettings("MainTrVoltage", numMainTrVoltageMin, numMainTrVoltageMax, "A");
-                    changedSettings["MainTrVoltage"] = voltageSettings;
+                    changedSettings["MainTrVoltage"] = CreateThresholdSettings("MainTrVoltage", numMainTrVoltageMin, numMainTrVoltageMax, "A");
                 }
                 // DriveTrCurrent
                 if (numDriveTrCurrentMin != null && numDriveTrCurrentMax != null && IsThresholdChanged("DriveTrCurrent"))
                 {
-                    var driveSettings = CreateThresholdSettings("DriveTrCurrent", numDriveTrCurrentMin, numDriveTrCurrentMax, "A");
-                    changedSettings["DriveTrCurrent"] = driveSettings;
+                    changedSettings["DriveTrCurrent"] = CreateThresholdSettings("DriveTrCurrent", numDriveTrCurrentMin, numDriveTrCurrentMax, "A");
                 }
                 // OverOutput
                 if (numOverOutputMax != null && IsThresholdChanged("OverOutput"))
                 {
                     // The OverOutput Min box is disabled, so CreateThresholdSettings leaves
                     // MinValue null; the same applies to the LowGain Max below.
-                    var overOutputSettings = CreateThresholdSettings("OverOutput", numOverOutputMin, numOverOutputMax, "dBm");
-                    changedSettings["OverOutput"] = overOutputSettings;
+                    changedSettings["OverOutput"] = CreateThresholdSettings("OverOutput", numOverOutputMin, numOverOutputMax, "dBm");
                 }
                 // LowGain
                 if (numLowGainMin != null && IsThresholdChanged("LowGain"))
                 {
-                    var lowGainSettings = CreateThresholdSettings("LowGain", numLowGainMin, numLowGainMax, "dB");
-                    changedSettings["LowGain"] = lowGainSettings;
+                    changedSettings["LowGain"] = CreateThresholdSettings("LowGain", numLowGainMin, numLowGainMax, "dB");
                 }
                 // Temperature
                 if (numTemperatureMin != null && numTemperatureMax != null && IsThresholdChanged("Temperature"))
                 {
-                    var tempSettings = CreateThresholdSettings("Temperature", numTemperatureMin, numTemperatureMax, "°C");
-                    changedSettings["Temperature"] = tempSettings;
+                    changedSettings["Temperature"] = CreateThresholdSettings("Temperature", numTemperatureMin, numTemperatureMax, "°C");
                 }
                 // InputSwCurrent
                 if (numInputSwCurrentMin != null && numInputSwCurrentMax != null && IsThresholdChanged("InputSwCurrent"))
                 {
-                    var inputSwCurrentSettings = CreateThresholdSettings("InputSwCurrent", numInputSwCurrentMin, numInputSwCurrentMax, "V");
-                    changedSettings["InputSwCurrent"] = inputSwCurrentSettings;
+                    changedSettings["InputSwCurrent"] = CreateThresholdSettings("InputSwCurrent", numInputSwCurrentMin, numInputSwCurrentMax, "V");
                 }
                 // OutputSwCurrent
                 if (numOutputSwCurrentMin != null && numOutputSwCurrentMax != null && IsThresholdChanged("OutputSwCurrent"))
                 {
-                    var outputSwCurrentSettings = CreateThresholdSettings("OutputSwCurrent", numOutputSwCurrentMin, numOutputSwCurrentMax, "V");
-                    changedSettings["OutputSwCurrent"] = outputSwCurrentSettings;
+                    changedSettings["OutputSwCurrent"] = CreateThresholdSettings("OutputSwCurrent", numOutputSwCurrentMin, numOutputSwCurrentMax, "V");
                 }
                 // InputSwVoltage
                 if (numInputSwVoltageMin != null && numInputSwVoltageMax != null && IsThresholdChanged("InputSwVoltage"))
                 {
-                    var inputSwVoltageSettings = CreateThresholdSettings("InputSwVoltage", numInputSwVoltageMin, numInputSwVoltageMax, "A");
-                    changedSettings["InputSwVoltage"] = inputSwVoltageSettings;
+                    changedSettings["InputSwVoltage"] = CreateThresholdSettings("InputSwVoltage", numInputSwVoltageMin, numInputSwVoltageMax, "A");
                 }
                 // OutputSwVoltage
                 if (numOutputSwVoltageMin != null && numOutputSwVoltageMax != null && IsThresholdChanged("OutputSwVoltage"))
                 {
-                    var outputSwVoltageSettings = CreateThresholdSettings("OutputSwVoltage", numOutputSwVoltageMin, numOutputSwVoltageMax, "A");
-                    changedSettings["OutputSwVoltage"] = outputSwVoltageSettings;
+                    changedSettings["OutputSwVoltage"] = CreateThresholdSettings("OutputSwVoltage", numOutputSwVoltageMin, numOutputSwVoltageMax, "A");
                 }
 
                 // With nothing to send, the guard is released here because no async send will

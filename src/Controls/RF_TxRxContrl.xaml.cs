@@ -175,11 +175,9 @@ namespace zalviNix.Controls
                 for (int i = 0; i < VisualTreeHelper.GetChildrenCount(depObj); i++)
                 {
                     DependencyObject child = VisualTreeHelper.GetChild(depObj, i);
-                    // The null check is redundant with the type test, because a null never matches
-                    // "is T".
-                    if (child != null && child is T)
+                    if (child is T match)
                     {
-                        yield return (T)child;
+                        yield return match;
                     }
 
                     // Also searches inside matched elements, so controls nested in a template are

@@ -21,7 +21,7 @@ public partial class VersionUploadControl : UserControl
     private void InitializeVersion()
     {
         // 전역 버전 정보 가져오기
-        VersionTextBox.Text = @global.version;
+        VersionTextBox.Text = global.version;
     }
 
     /// <summary>
