@@ -10,16 +10,6 @@ using System.Net.Security;
 // FTP를 통해 업데이트 파일을 다운로드하는 새로운 업데이터 클래스
 namespace zalviNix
 {
-    using System;
-    using System.IO;
-    using System.Net;
-    using System.Threading.Tasks;
-    using System.Windows;
-    using System.Windows.Controls;
-    using System.Collections.Generic;
-    using System.Net.Security;
-    using System.Runtime.CompilerServices;
-
     // 이벤트 인자 클래스 정의
     public class DownloadProgressChangedEventArgs : EventArgs
     {
@@ -66,8 +56,8 @@ namespace zalviNix
             DownloadProgressChanged?.Invoke(this, e);
         }
 
-// type에 따로 버전 설정하기
-public async Task SetLatestVersionToFtp(string newVersion, string type)
+        // type에 따로 버전 설정하기
+        public async Task SetLatestVersionToFtp(string newVersion, string type)
         {
             try
             {

@@ -1,10 +1,6 @@
 using System;
-using System.Windows;
-using System.Windows.Controls;
 using System.Collections.Generic;
 using Newtonsoft.Json;
-using System.Net.Http;
-using System.Net.Http.Headers;
 
 namespace zalviNix
 {

@@ -1,16 +1,3 @@
-using System.Windows;
-using System.Windows.Controls;
-using System.Net.Http;
-using System.Text.Json;
-using System.Management;
-using System.IO.Ports;
-using System.Collections.Concurrent;
-using System.Timers;
-using System.Windows.Threading;
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
-using Microsoft.Win32;
-
 namespace zalviNix
 {
     public class SavedCommand

@@ -1,11 +1,6 @@
 using System;
 using System.IO;
-using System.Net.Sockets;
-using Newtonsoft.Json;
-using System.Management;
-using System.Net.Http;
 using System.Reflection;
-using System.Net.NetworkInformation;
 
 namespace zalviNix
 {

@@ -1,8 +1,4 @@
-using System.Windows;
-using System.Windows.Controls;
-using System.Text.Json;
 using Newtonsoft.Json;
-using System.Windows.Controls.Primitives;
 
 namespace zalviNix.Controls
 {

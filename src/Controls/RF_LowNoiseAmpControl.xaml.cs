@@ -554,8 +554,8 @@ namespace zalviNix.Controls
                 OnRxBankChanged(bankNumber);
             }
         }
-        		// RX Bank 변경 이벤트 핸들러
-        		private void OnRxBankChanged(int bankNumber)
+        // RX Bank 변경 이벤트 핸들러
+        private void OnRxBankChanged(int bankNumber)
         {
             // JSON 직렬화
             string jsonData = JsonConvert.SerializeObject(new
