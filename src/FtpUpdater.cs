@@ -7,7 +7,7 @@ using System.Windows.Controls;
 using System.Collections.Generic;
 using System.Net.Security;
 
-// FTP를 통해 업데이트 파일을 다운로드하는 새로운 업데이터 클래스
+// FTP를 통해 업데이트 파일을 다운로드하는 업데이터 클래스
 namespace zalviNix
 {
     // 이벤트 인자 클래스 정의

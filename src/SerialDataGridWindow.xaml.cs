@@ -1040,7 +1040,7 @@ namespace zalviNix
                             {
                                 // No complete object yet, so no grid row is added for this chunk.
                                 // Its record number has already been taken from the counter, and
-                                // its raw text line was already queued at 1193, so numbering in
+                                // its raw text line was already queued above, so numbering in
                                 // the grid can skip values.
                                 continue; // 더 많은 데이터를 기다림
                             }
@@ -1161,7 +1161,7 @@ namespace zalviNix
             }
         }
 
-        // 개선된 배치 텍스트박스 업데이트
+        // 배치 텍스트박스 업데이트
         private void UpdateTextBoxesBatch(List<DataRecord> records)
         {
             try
@@ -1309,7 +1309,7 @@ namespace zalviNix
             }
         }
 
-        // 텍스트박스 업데이트 (최소화된 기존 버전)
+        // 텍스트박스 업데이트
         private void UpdateTextBoxes()
         {
             try
@@ -1564,7 +1564,7 @@ namespace zalviNix
                 }
                 else
                 {
-                    // 바이너리 데이터 생성 (기존 방식)
+                    // 바이너리 데이터 생성
                     data = GenerateRandomPacket();
                 }
                 
@@ -1701,7 +1701,7 @@ namespace zalviNix
             }
             return hex.ToString().TrimEnd();
         }
-        // 개선된 바이트 배열 → ASCII 문자열 변환
+        // 바이트 배열 → ASCII 문자열 변환
         private string BytesToAsciiString(byte[] bytes)
         {
             if (bytes == null || bytes.Length == 0)
@@ -1754,7 +1754,7 @@ namespace zalviNix
         }
         
         
-        // JSON 형식인지 확인 (개선된 버전)
+        // JSON 형식인지 확인
         private bool IsJsonFormat(string input)
         {
             if (string.IsNullOrWhiteSpace(input)) return false;

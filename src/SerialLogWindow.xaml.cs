@@ -44,7 +44,7 @@ namespace zalviNix
         }
         
         /// <summary>
-        /// 모든 로그와 성능 상태를 완전히 초기화하는 메서드 (최적화된 버전)
+        /// 모든 로그와 성능 상태를 완전히 초기화하는 메서드
         /// </summary>
         private void ClearLogsAndReset()
         {

@@ -19,7 +19,7 @@ namespace zalviNix.Controls
         private int _sendCounter = 0;  // 송신 카운터
         private const string CAN_SETTINGS_FILE = "can_settings.json";
 
-        // 메시지 리스트 ObservableCollection 추가
+        // 메시지 리스트 ObservableCollection
         private ObservableCollection<CanMessageItem> _canMessages;
 
         // 순차 송신을 위한 타이머
@@ -646,7 +646,7 @@ namespace zalviNix.Controls
                                 type = "can_send",
                                 id = canId,
                                 data = BitConverter.ToString(data).Replace("-", ""), // HEX 문자열
-                                counter = _sendCounter,  // 송신 카운터 추가
+                                counter = _sendCounter,  // 송신 카운터
                                 timestamp = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff")
                             };
                             

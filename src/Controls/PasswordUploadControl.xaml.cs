@@ -68,7 +68,7 @@ public partial class PasswordUploadControl : UserControl
     }
 
     /// <summary>
-    /// 업로드 시작 (FTP 의존성 제거 - GitHub Actions 기반)
+    /// 업로드 시작 (GitHub Actions 기반)
     /// </summary>
     private async Task StartUpload()
     {

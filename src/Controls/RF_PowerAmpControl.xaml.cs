@@ -843,7 +843,7 @@ namespace zalviNix.Controls
         /// </summary>
         public void UpdateFullStatus(LnaStatusData statusData)
         {
-            // PAA 상태 업데이트 추가
+            // PAA 상태 업데이트
             Dispatcher.InvokeAsync(() =>
             {
                 // 전송방식 뱅크
@@ -977,7 +977,7 @@ namespace zalviNix.Controls
                 {
                     UpdatePowerAmpStatus(message.PaaStatus);
 
-                    // 채널 상태 업데이트 추가
+                    // 채널 상태 업데이트
                     if (message.PaaStatus.ActiveChannel.HasValue)
                     {
                         UpdateChannelStatus(message.PaaStatus.ActiveChannel.Value);
@@ -1027,8 +1027,8 @@ namespace zalviNix.Controls
                     for (int i = 1; i <= 10; i++)
                     {
                         bool isChannelOn = (activeChannel == i);
-                        _channelStates[i] = isChannelOn;  // 🔥 내부 상태도 업데이트
-                        UpdateChannelIndicator(i, isChannelOn);  // 🔥 기존 함수 호출
+                        _channelStates[i] = isChannelOn;  // 내부 상태도 업데이트
+                        UpdateChannelIndicator(i, isChannelOn);
                     }
                 }
                 catch (Exception ex)
@@ -1573,7 +1573,7 @@ namespace zalviNix.Controls
                 int currentIndex = 1;
                 // The channel is captured once, so switching channels during the delays still
                 // sends the remaining items to the channel that was edited.
-                int selectedChannel = _selectedChannel; // ← 여기서 채널 캡처
+                int selectedChannel = _selectedChannel;
                 foreach (var setting in changedSettings)
                 {
                     string alarmType = setting.Key;

@@ -26,7 +26,7 @@ namespace zalviNix.Controls
         /// Only ever read in the shown code; nothing here sets it to true, so it does not suppress
         /// anything on its own.
         /// </summary>
-        private bool _isComboBoxInitializing = false; // ComboBox 초기화 중인지 확인하는 플래그 추가
+        private bool _isComboBoxInitializing = false; // ComboBox 초기화 중인지 확인하는 플래그
         private bool _isDeviceUpdate = false; // 장치 상태로 값을 채우는 중 (편집 표시 안 함)
 
         /// <summary>
@@ -298,7 +298,7 @@ namespace zalviNix.Controls
             }
         }
 
-        // 이벤트 핸들러 메서드 추가
+        // 수신 주파수 입력 최대값 제한
         private void RxFreq_TextChanged(object sender, TextChangedEventArgs e)
         {
             // 최대값 검증
@@ -482,7 +482,6 @@ namespace zalviNix.Controls
                     // attempt.
                     if (jaySerial != null && jaySerial.IsConnected)
                     {
-                        // 새로운 SendString 메서드 사용
                         bool success = jaySerial.SendString(jsonCommand);
                         // Only the boolean result decides success; whether the device carried out
                         // the command is not confirmed here.
